@@ -71,7 +71,7 @@ public static class FiyatGuncelleSayfasi
 
         // The supplier list is capped at 500 entries, ordered by title.
         var tedarikciler = app.Listele("cari", new Kosul { ["tur"] = new[] { "tedarikci", "musteri_tedarikci" } },
-                sirala: "unvan ASC", sinir: 500)
+                sirala: "unvan ASC", limit: 500)
             .Select(c => new SecimOgesi(c.Id.ToString(Inv), c.Metin("unvan")));
 
         var tedSecim = UiBuilder.Secim("Tedarikçi", tedarikciler, f.TedarikciId?.ToString(Inv), "Tümü");
@@ -258,7 +258,7 @@ public static class FiyatGuncelleSayfasi
             [
                 new TabloSutunu("İşlem no"), new TabloSutunu("Zaman"), new TabloSutunu("Kaynak"),
                 new TabloSutunu("Açıklama", false, "3*"), new TabloSutunu("Ürün", true), new TabloSutunu("")],
-            veri, bosMetin: "Henüz toplu fiyat işlemi yapılmadı.");
+            veri, bosMesaji: "Henüz toplu fiyat işlemi yapılmadı.");
         return UiBuilder.Dikey(16, UiBuilder.Kart(tablo, "Son toplu işlemler"),
             UiBuilder.Ipucu("Geri alma, işlemden önceki alış liste fiyatını, iskontoları, net alışı ve satış fiyatını " +
                      "geri yazar; ağırlıklı ortalama maliyet değişmez. Tek tek değişiklikler için Fiyat geçmişi listesine bakın."));

@@ -509,7 +509,7 @@ public static class HizliSatisSayfasi
                         : "Veresiye satış yönetici onayı ister; nakit/kart alın ya da yöneticiyi çağırın."), "uyari")
                 : UiBuilder.Uyari(bilgi + " Fiyat grubu: " + grupAdi + ".", "bilgi"));
         }
-        else if (veresiye > 0)
+        else if (veresiye > 0 && f.CariId is not > 0)
             icerik.Children.Add(UiBuilder.Uyari("Veresiye kısım için cari seçin.", "uyari"));
 
         // The invoice limit comes from the sector setting and falls back to 9900 when unset. Only

@@ -277,7 +277,7 @@ namespace NalburiyePro
             d.SatirRengi("fiyat_degisim", (k, app) => k.Bos("geri_alindi") ? null : "gri");
 
             // ---------------- PANO ----------------
-            d.PanoOzel(7, NpArayuz.PanoFinans);
+            d.PanoOzel(7, app => NpArayuz.PanoFinans(app));
 
             // ---------------- RAPORLAR ----------------
             d.Rapor("kritik-stok", NpRaporlar.Kritik);
@@ -315,19 +315,19 @@ namespace NalburiyePro
             // quantity after it with a comma, and a unit after "@".
             yield return new EkranSenaryosu("sayfa-hizli-satis-sepet", "s:hizli-satis", new
             {
-                barkod =
+                sepet =
                     "8690001000000\n" +
                     "3*STK-00012\n" +
                     "STK-00008*12,5\n" +
                     "2*STK-00017@koli",
                 islem = "hesapla",
-                depo = "boya",
+                ara = "boya",
             });
             // Scenarios that need existing data are produced only when a matching record exists,
             // so an empty database yields just the fixed pages.
             Kayit teklif = app.Listele("teklif", new Kosul { ["durum"] = "kabul" }, "tarih DESC", 1).FirstOrDefault();
             if (teklif != null)
-                yield return new EkranSenaryosu("sayfa-hizli-satis-teklif", "s:hizli-satis", new { kaynak = "teklif", id = teklif.Id });
+                yield return new EkranSenaryosu("sayfa-hizli-satis-teklif", "s:hizli-satis", new { v = "teklif", id = teklif.Id });
             // The oldest non-return sale still partly or fully awaiting dispatch is used.
             Kayit bekleyen = app.Listele("satis", new Kosul
             {
@@ -349,10 +349,10 @@ namespace NalburiyePro
                 });
             yield return new EkranSenaryosu("sayfa-fiyat-guncelle-onizleme", "s:fiyat-guncelle", new
             {
-                metin = "boya", kapsam = "yuzde", deger = "satis", miktar = "5", sube = "1", islem = "onizle",
+                kategori = "boya", yontem = "yuzde", hedef = "satis", oran = "5", adim = "1", islem = "onizle",
             });
             yield return new EkranSenaryosu("sayfa-fiyat-guncelle-gecmis", "s:fiyat-guncelle", new { sekme = "gecmis" });
-            yield return new EkranSenaryosu("sayfa-raf-etiketi-tumu", "s:raf-etiketi", new { liste = "tumu", metin = "boya" });
+            yield return new EkranSenaryosu("sayfa-raf-etiketi-tumu", "s:raf-etiketi", new { mod = "tumu", kategori = "boya" });
         }
     }
 }

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using ALMERO.Arayuz;
-using ALMERO.Veri;
+using CY.Arayuz;
+using CY.Veri;
 
 namespace NalburiyePro;
 
@@ -210,7 +210,7 @@ public static class NpArayuz
             {
                 // The id is copied into a local so the button's lambda captures a fixed value.
                 var id = s.Id;
-                tab.Children.Add(UiBuilder.Buton("Sevkiyat planla", "ana", "kamyon", () => Gezgin.Sayfa("sevk-panosu", new { satisId = id })));
+                tab.Children.Add(UiBuilder.Buton("Sevkiyat planla", "ana", "kamyon", () => Gezgin.Sayfa("sevk-panosu", new { satis = id })));
             }
         }
         // e-Fatura / gecikmiş fatura hatırlatması (VUK: 7 günlük süre)

@@ -6,10 +6,10 @@ using System.Globalization;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ALMERO.Arayuz;
-using ALMERO.Belge;
-using ALMERO.Veri;
-using static ALMERO.Arayuz.UiBuilder;
+using CY.Arayuz;
+using CY.Belge;
+using CY.Veri;
+using static CY.Arayuz.UiBuilder;
 
 namespace NalburiyePro;
 
@@ -240,7 +240,7 @@ public static class NpRaporlar
             long sid = s.Id;
             return new object[] { Baglanti(s.Metin("belge_no"), () => Gezgin.Ac("satis", sid)), TextFormat.TarihBicim(s["tarih"]), !s.Bos("cari_id") ? app.GorunumAdi("cari", s.Tam("cari_id")) : "Perakende", app.Goster("satis", "e_belge_tur", s["e_belge_tur"]), TextFormat.ParaBicim(s["genel_toplam"], "₺"), UiBuilder.Rozet(gun >= 0 ? gun + " gün" : Math.Abs(gun) + " gün geçti", gun < 0 ? "kirmizi" : gun <= 2 ? "turuncu" : "yesil") };
         }).ToList();
-        var bekleyenTablo = UiBuilder.Tablo([new("Belge"), new("Tarih"), new("Alıcı", false, "2*"), new("Tür"), new("Tutar", true), new("Son güne kalan")], bekleyenSatirlar, emptyText: "Düzenlenmeyi bekleyen e-belge yok.");
+        var bekleyenTablo = UiBuilder.Tablo([new("Belge"), new("Tarih"), new("Alıcı", false, "2*"), new("Tür"), new("Tutar", true), new("Son güne kalan")], bekleyenSatirlar, bosMesaji: "Düzenlenmeyi bekleyen e-belge yok.");
 
         var yigin = Dikey(16, Kart(bekleyenTablo, "e-Arşiv / e-Fatura bekleyen satışlar",
             UiBuilder.Buton("Entegratör taslağı (Excel)", "hayalet", "indir", () => EbelgeAktar(app, bekleyen))));
@@ -274,7 +274,7 @@ public static class NpRaporlar
             [new("Tarih"), new("Belge"), new("Alıcı", false, "2*"), new("Ürün", false, "2*"), new("Ton", true), new("İDİS etiket no")],
             idisSatirlar,
             [null, null, null, "Net", TextFormat.SayiKisa(tonToplam, 3), null],
-            emptyText: "Bu dönemde İDİS kapsamında satış yok."
+            bosMesaji: "Bu dönemde İDİS kapsamında satış yok."
         );
         yigin.Children.Add(Kart(idisTablo, "İDİS bildirim listesi (inşaat demiri)",
             UiBuilder.Buton("İDİS listesi (Excel)", "hayalet", "indir", () => IdisAktar(app, idis, bas, bit))));

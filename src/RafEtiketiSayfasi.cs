@@ -50,7 +50,7 @@ public static class RafEtiketiSayfasi
             secimler.Add((kutu, u.Id));
             return (object?[])new object?[] { kutu, u.Metin("raf_yeri"), u.Metin("kod") + " " + u.Metin("ad"), NpArayuz.Kalin(TextFormat.ParaBicim(u["perakende_fiyat"], "₺")), BusinessRules.EtiketBirimFiyat(u) ?? "—", TextFormat.TarihBicim(u["son_fiyat_degisim"]), !u.Bos("etiket_bekliyor") ? UiBuilder.Rozet("Bekliyor", "sari", true) : null };
         }).ToList();
-        var tablo = UiBuilder.Tablo(new[] { new TabloSutunu("", Oran: "34"), new TabloSutunu("Raf"), new TabloSutunu("Ürün", Oran: "3*"), new TabloSutunu("Fiyat", true), new TabloSutunu("Birim fiyat"), new TabloSutunu("Fiyat tarihi"), new TabloSutunu("Durum") }, satirlar);
+        var tablo = UiBuilder.Tablo(new[] { new TabloSutunu("", oran: "34"), new TabloSutunu("Raf"), new TabloSutunu("Ürün", oran: "3*"), new TabloSutunu("Fiyat", true), new TabloSutunu("Birim fiyat"), new TabloSutunu("Fiyat tarihi"), new TabloSutunu("Durum") }, satirlar);
         var dus = UiBuilder.OnayKutusu("Yazdırılanları kuyruktan düş", true);
         var yazdir = UiBuilder.Buton("Seçilileri yazdır (A4, 3 sütun)", "ana", "yazdir", () =>
         {

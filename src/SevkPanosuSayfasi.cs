@@ -104,9 +104,9 @@ public static object Ciz(Uygulama app, SayfaBaglami b)
                 var soforTel = UiBuilder.Metin("Şoför telefonu");
                 var teslimAlan = UiBuilder.Metin("Teslim alan (biliniyorsa)");
                 var not = UiBuilder.Metin("Not");
-                var form = UiBuilder.Form((tarih, AlanGenisligi.Yarim), (saat, AlanGenisligi.Yarim), (durum, AlanGenisligi.Yarim),
-                    (plaka, AlanGenisligi.Yarim), (sofor, AlanGenisligi.Yarim), (soforTel, AlanGenisligi.Yarim),
-                    (teslimAlan, AlanGenisligi.Yarim), (not, AlanGenisligi.Yarim));
+                var form = UiBuilder.Form((tarih, AlanGenisligi.yarim), (saat, AlanGenisligi.yarim), (durum, AlanGenisligi.yarim),
+                    (plaka, AlanGenisligi.yarim), (sofor, AlanGenisligi.yarim), (soforTel, AlanGenisligi.yarim),
+                    (teslimAlan, AlanGenisligi.yarim), (not, AlanGenisligi.yarim));
                 var kaydetGitti = UiBuilder.Buton("Sevkiyat oluştur", "ana", "kamyon", () =>
                 {
                     if (!app.Kimlik.Izin("sevkiyat", "yaz")) return;
