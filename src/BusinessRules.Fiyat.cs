@@ -157,7 +157,7 @@ public static partial class BusinessRules
     {
         var sonuc = new List<string[]>();
         metin ??= "";
-        string ilk = metin.Split('\n').FirstOrDefault(s => s.Trim() != "") ?? "";
+        string ilk = System.Text.RegularExpressions.Regex.Replace(metin.Split('\n').FirstOrDefault(s => s.Trim() != "") ?? "", "\"[^\"]*\"", "");
         char ayrac = ilk.Contains('\t') ? '\t' : ilk.Contains(';') ? ';' : ',';
         var hucreler = new List<string>();
         var h = new StringBuilder();

@@ -25,7 +25,7 @@ public class BelgeTestleri
         var pdf = belge.PdfBaytlari();
         Assert.True(pdf.Length > 1000);
         Assert.StartsWith("%PDF-", Metin(pdf));
-        Assert.Contains(urunler[0].Metin("kod"), Metin(pdf));
+        Assert.Contains(TextFormat.ParaBicim(urunler[0]["perakende_fiyat"]), Metin(pdf));
         var yol = DisaAktar.Pdf(app, belge, "raf-etiketleri-test");
         Assert.True(File.Exists(yol));
         File.Delete(yol);

@@ -22,9 +22,10 @@ public sealed class BelgeYazici
     sealed class Parca(double h) { public double H = h; public List<Op> Ops = []; public Parca? Baslik; }
 
     const double SayfaG = 595.28, SayfaY = 841.89, Kenar = 40, Ara = 9;
-    static readonly int[] GenN = Tablo("2828365656896719333339582833282856565656565656565656282858585856996767727267617872285067568372786778726761726794676761282828475633565650565628565622225022835656565633502856507250505033263358");
-    static readonly int[] GenK = Tablo("2833475656897224333339582833282856565656565656565656333358585861987272727267617872285672618372786778726761726794676761332833585633566156615633616128285628896161616139563361567856565039283958");
-    static int[] Tablo(string s) => Enumerable.Range(0, s.Length / 2).Select(i => int.Parse(s.AsSpan(2 * i, 2))).ToArray();
+    // Helvetica and Helvetica-Bold glyph widths of ' '..'~' in 1/100 em, two digits each.
+    static readonly int[] GenN = HarfGen("2828365656896719333339582833282856565656565656565656282858585856996767727267617872285067568372786778726761726794676761282828475633565650565628565622225022835656565633502856507250505033263358");
+    static readonly int[] GenK = HarfGen("2833475656897224333339582833282856565656565656565656333358585861987272727267617872285672618372786778726761726794676761332833585633566156615633616128285628896161616139563361567856565039283958");
+    static int[] HarfGen(string s) => Enumerable.Range(0, s.Length / 2).Select(i => int.Parse(s.AsSpan(2 * i, 2))).ToArray();
 
     readonly List<Func<double, List<Parca>>> bloklar = [];
     string altBilgi = "";
@@ -224,10 +225,8 @@ public sealed class BelgeYazici
         double top = nat.Sum();
         if (top <= w)
         {
-            var es = ix.Where(i => !sayisal.Contains(i)).ToList();
-            if (es.Count == 0) es = ix;
-            double esTop = es.Sum(i => nat[i]);
-            foreach (var i in es) g[i] += (w - top) * nat[i] / esTop;
+            // The widest text column takes the spare width.
+            g[ix.Where(i => !sayisal.Contains(i)).DefaultIfEmpty(g.Length - 1).MaxBy(i => nat[i])] += w - top;
             return g;
         }
         // Columns narrower than a fair share keep their width; the rest share what is left.
