@@ -50,7 +50,13 @@ public class BaslatTestleri
             if (b.Al("satis") is { } satis) Assert.NotNull(app.Bul("satis", Cevir.Tam(satis)));
             if (b.Al("kategori") is { } kategori) Assert.True(BusinessRules.KategoriVar(kategori), s.Ad);
             if (b.Al("sepet") is { } sepet) Assert.Empty(BusinessRules.SepetCoz(app, sepet).Hatalar);
-            if (b.Al("tedarikci") != null) Assert.NotEmpty(FiyatAktarSayfasi.Onizleme(app, b)!);
+            if (b.Al("tedarikci") != null)
+            {
+                // liste "1": the supplier's own cards as the list, so every row matches by code and keeps its prices.
+                var satirlar = FiyatAktarSayfasi.Onizleme(app, b)!;
+                Assert.Equal(5, satirlar.Count);
+                Assert.All(satirlar, x => Assert.True(x.Onay && x.Eslesme == "kod" && x.YeniSatis == x.EskiSatis));
+            }
         }
     }
 }

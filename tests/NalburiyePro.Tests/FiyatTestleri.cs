@@ -84,16 +84,11 @@ public class FiyatTestleri
     }
 
     [Fact]
-    public void Demo_VeSayfaOnizlemesi()
+    public void Demo_AktarimVeCsv()
     {
         var app = Baslat.TestUygulamasi(new NalburiyeProSektoru());
         Assert.Equal(5, app.Say("fiyat_degisim", new Kosul { ["kaynak"] = "aktarim" }));
         Assert.Equal(1, app.Say("urun", new Kosul { ["tedarikci_kodu"] = "NRM-0808", ["ad"] = "Somun M8 galvaniz" }));
-        var ted = app.Listele("cari", new Kosul { ["unvan ara"] = "Bursa Elektrik" }).Single();
-        var b = new SayfaBaglami(SayfaBaglami.Parametre(new { tedarikci = ted.Id, liste = "1", islem = "onizle" }));
-        var rows = FiyatAktarSayfasi.Onizleme(app, b)!;
-        Assert.Equal(5, rows.Count);
-        Assert.All(rows, x => Assert.True(x.Onay && x.Eslesme == "kod" && x.YeniSatis == x.EskiSatis));
         Assert.Equal(["a", "b;\"c\"", ""], BusinessRules.CsvCoz("a,\"b;\"\"c\"\"\",\n")[0]);
     }
 }

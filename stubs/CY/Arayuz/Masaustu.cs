@@ -84,9 +84,10 @@ static class Kabuk
             }
             if (!KayitIslemleri.Dene(App, () =>
             {
+                App.KullaniciOlustur(ad.Deger.Trim(), eposta.Deger.Trim(), sifre.Password, "yonetici");
+                App.GirisYap(eposta.Deger, sifre.Password);
                 if (demo) App.DemoYukle();
                 if (firma.Deger.Trim() != "") App.AyarYaz("firma_adi", firma.Deger.Trim());
-                App.KullaniciOlustur(ad.Deger.Trim(), eposta.Deger.Trim(), sifre.Password, "yonetici");
             })) return;
             w.DialogResult = true;
         }
