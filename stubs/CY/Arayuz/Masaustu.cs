@@ -42,6 +42,7 @@ static class Kabuk
             e.Handled = true;
         };
         App = new Uygulama(sektor, veriYolu);
+        App.Degisti += Duyur;
         UiBuilder.AnaRenk = sektor.Marka.Renk;
         CY.Belge.DisaAktar.Ac = Ileti.Baglanti;
         if (App.IlkCalisma && IlkCalisma(sektor) != true) return 0;

@@ -100,8 +100,7 @@ public static class TextFormat
 
     public static string TarihEkle(string tarih, int n, string birim)
     {
-        var t = Zaman(tarih) ?? Saat.Bugun;
-        t = birim switch { "month" => t.AddMonths(n), "year" => t.AddYears(n), _ => t.AddDays(n) };
+        var t = (Zaman(tarih) ?? Saat.Bugun).AddDays(n);
         return t.ToString(tarih.Length > 10 ? "yyyy-MM-dd HH:mm:ss" : "yyyy-MM-dd", Inv);
     }
 
