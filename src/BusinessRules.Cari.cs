@@ -113,24 +113,24 @@ public static partial class BusinessRules
     {
         long id = t.Id, cs = app.Db.DegerTam("SELECT `id` FROM `cek_senet` WHERE `tahsilat_id` = ?", id);
         string sekil = t.Metin("odeme_sekli");
+        if (cs != 0) CekSerbestMi(app, id);
         if (sekil is "cek" or "senet")
         {
             bool alinan = t.Metin("yon") == "tahsilat";
-            var p = new object?[] { sekil, alinan ? "alinan" : "verilen", t["cari_id"], t.Ondalik("tutar"), t["cs_vade"], t["cs_banka"], t["cs_seri_no"], t["cs_kesideci"], t["santiye_id"] };
+            var p = new object?[] { sekil, alinan ? "alinan" : "verilen", t["cari_id"], t.Ondalik("tutar"), t["cs_vade"], t["cs_banka"], t["cs_seri_no"], t["cs_kesideci"], t["santiye_id"], alinan ? "portfoyde" : "verildi" };
             if (cs == 0)
             {
                 app.Db.Sorgu("INSERT INTO `cek_senet` (`tur`, `yon`, `cari_id`, `tutar`, `vade_tarihi`, `banka`, `seri_no`, `kesideci`, `santiye_id`, `durum`, `tarih`, `tahsilat_id`) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)",
-                    p.Concat(new object?[] { alinan ? "portfoyde" : "verildi", Gun(t.Metin("tarih")), id }).ToArray());
+                    p.Concat(new object?[] { Gun(t.Metin("tarih")), id }).ToArray());
                 cs = app.Db.DegerTam("SELECT last_insert_rowid()");
                 app.Db.Sorgu("UPDATE `cek_senet` SET `portfoy_no` = ? WHERE `id` = ?", "CS-" + cs.ToString("00000"), cs);
             }
             else
-                app.Db.Sorgu("UPDATE `cek_senet` SET `tur` = ?, `yon` = ?, `cari_id` = ?, `tutar` = ?, `vade_tarihi` = ?, `banka` = ?, `seri_no` = ?, `kesideci` = ?, `santiye_id` = ? WHERE `id` = ?",
+                app.Db.Sorgu("UPDATE `cek_senet` SET `tur` = ?, `yon` = ?, `cari_id` = ?, `tutar` = ?, `vade_tarihi` = ?, `banka` = ?, `seri_no` = ?, `kesideci` = ?, `santiye_id` = ?, `durum` = ? WHERE `id` = ?",
                     p.Append(cs).ToArray());
         }
         else if (cs != 0)
         {
-            CekSerbestMi(app, id);
             app.Db.Sorgu("DELETE FROM `cek_senet` WHERE `id` = ?", cs);
             cs = 0;
         }

@@ -6,15 +6,17 @@ namespace NalburiyePro;
 // Part 4: bulk price changes, price history and undo, supplier price-list import.
 public static partial class BusinessRules
 {
-    static readonly string[] GecmisAlanlari = ["perakende_fiyat", "alis_liste_fiyati", "alis_iskonto1", "alis_iskonto2", "net_alis_maliyeti"];
+    // The currency and its rate link are kept too, so that an undo puts back what an import switched.
+    static readonly string[] GecmisAlanlari = ["perakende_fiyat", "alis_liste_fiyati", "alis_iskonto1", "alis_iskonto2", "net_alis_maliyeti", "alis_doviz", "fiyat_kura_bagli"];
     const int ListeBasamak = 4, NetBasamak = 2;   // as UrunOnce (net) and AlisSonra (list price) round
 
     // ─── Price history ───
+    static object? Deger(object? x) => x is null or "" ? null : x is string s && !Cevir.SayisalMi(s) ? s : Sayi(x);
+
     public static void FiyatGecmisiYaz(Uygulama app, Kayit eski, Kayit yeni, string kaynak, string? islemNo, string? aciklama)
     {
         var alanlar = new List<string> { "urun_id", "islem_no", "kaynak", "tarih", "aciklama", "geri_alindi" };
         var p = new List<object?> { Cevir.Tam(yeni["id"] ?? eski["id"]), islemNo, kaynak, TextFormat.Simdi(), aciklama, 0 };
-        static object? Deger(object? x) => x is null or "" ? null : Sayi(x);
         foreach (var a in GecmisAlanlari)
         {
             alanlar.Add("eski_" + a); p.Add(Deger(eski[a]));
@@ -28,7 +30,7 @@ public static partial class BusinessRules
     {
         var alanlar = GecmisAlanlari.Where(yeni.ContainsKey).ToList();
         var set = alanlar.Select(a => "`" + a + "` = ?").ToList();
-        var p = alanlar.Select(a => yeni[a] is null or "" ? null : (object)Sayi(yeni[a])).ToList();
+        var p = alanlar.Select(a => Deger(yeni[a])).ToList();
         if (yeni.ContainsKey("perakende_fiyat") && Sayi(yeni["perakende_fiyat"]) != urun.Ondalik("perakende_fiyat"))
         {
             set.Add("`etiket_bekliyor` = 1"); set.Add("`son_fiyat_degisim` = ?"); p.Add(TextFormat.Bugun());
@@ -259,15 +261,18 @@ public static partial class BusinessRules
             foreach (var s in satirlar.Where(s => s.Urun != null))
             {
                 var u = s.Urun!;
-                FiyatYaz(app, u, new Kayit
+                var yeni = new Kayit
                 {
                     ["alis_liste_fiyati"] = s.YeniListe, ["alis_iskonto1"] = s.Iskonto, ["alis_iskonto2"] = ayar.EkIskonto,
                     ["net_alis_maliyeti"] = s.YeniNet, ["perakende_fiyat"] = s.YeniSatis,
-                }, "aktarim", no, aciklama);
+                };
+                if ((u.MetinVeyaNull("alis_doviz") ?? "TRY") != ayar.Doviz)
+                {
+                    yeni["alis_doviz"] = ayar.Doviz; yeni["fiyat_kura_bagli"] = ayar.Doviz == "TRY" ? 0 : 1;
+                }
+                FiyatYaz(app, u, yeni, "aktarim", no, aciklama);
                 if (s.Eslesme != "kod" && s.Kod != "")
                     app.Db.Sorgu("UPDATE `urun` SET `tedarikci_kodu` = ? WHERE `id` = ?", s.Kod, u.Id);
-                if ((u.MetinVeyaNull("alis_doviz") ?? "TRY") != ayar.Doviz)
-                    app.Db.Sorgu("UPDATE `urun` SET `alis_doviz` = ?, `fiyat_kura_bagli` = ? WHERE `id` = ?", ayar.Doviz, ayar.Doviz == "TRY" ? 0 : 1, u.Id);
             }
             return no;
         });

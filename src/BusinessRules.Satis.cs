@@ -105,13 +105,12 @@ public static partial class BusinessRules
         var satirlar = kalemler ?? (eski == null ? [] : app.Kalemler("satis", eski.Id));
         if (satirlar.Count == 0) throw new Hata("Satışta en az bir kalem olmalı.");
         var h = BelgeKalemleri(app, "satis", s, satirlar, kalemler != null);
-        if (kalemler != null && eski != null && SevkSayisi(app, eski.Id) > 0)
-        {
-            var eskiK = app.Kalemler("satis", eski.Id);
-            if (eskiK.Count != kalemler.Count || kalemler.Any(k => !eskiK.Any(e => e.Id == k.Id && e.Tam("urun_id") == k.Tam("urun_id")
-                    && e.Ondalik("ana_birim_miktar") == k.Ondalik("ana_birim_miktar"))))
-                throw new Hata("Sevkiyatı olan satışın kalemleri değiştirilemez; önce sevkiyatları iptal edin.");
-        }
+        // A stored line with the same id, product and base quantity is unchanged: it keeps its cost.
+        var eskiK = kalemler != null && eski != null ? app.Kalemler("satis", eski.Id) : [];
+        Kayit? Ayni(Kayit k) => eskiK.FirstOrDefault(e => e.Id == k.Id && e.Tam("urun_id") == k.Tam("urun_id")
+            && e.Ondalik("ana_birim_miktar") == k.Ondalik("ana_birim_miktar"));
+        if (kalemler != null && eski != null && SevkSayisi(app, eski.Id) > 0 && (eskiK.Count != kalemler.Count || kalemler.Any(k => Ayni(k) == null)))
+            throw new Hata("Sevkiyatı olan satışın kalemleri değiştirilemez; önce sevkiyatları iptal edin.");
         decimal maliyet = 0;
         for (int i = 0; i < satirlar.Count; i++)
         {
@@ -119,7 +118,7 @@ public static partial class BusinessRules
             if (kalemler != null)
             {
                 var r = h.Satirlar[i];
-                k["maliyet"] = Yuvarla(Maliyet(r.Urun) * r.AnaBirimMiktar, 2);
+                k["maliyet"] = Ayni(k)?["maliyet"] ?? Yuvarla(Maliyet(r.Urun) * r.AnaBirimMiktar, 2);
                 k["teslim_edilen"] = sevk ? 0m : r.AnaBirimMiktar;
             }
             maliyet += k.Ondalik("maliyet");
@@ -219,15 +218,22 @@ public static partial class BusinessRules
         if (t.Bos("hazirlayan")) t["hazirlayan"] = app.Kimlik.Id;
         if (t.Bos("durum")) t["durum"] = "taslak";
         if (t.Bos("fiyat_grubu_id")) t["fiyat_grubu_id"] = Grup(app, t.Bos("cari_id") ? null : t.Tam("cari_id"))?.Id;
-        var h = BelgeKalemleri(app, "teklif", t, kalemler ?? (eski == null ? [] : app.Kalemler("teklif", eski.Id)), kalemler != null);
+        var h = BelgeKalemleri(app, "teklif", t, kalemler ?? (eski == null ? [] : app.Kalemler("teklif", eski.Id)), false);
         decimal genel = Math.Max(0m, Yuvarla(h.Ara - t.Ondalik("iskonto_tutari"), 2));
         t["ara_toplam"] = h.Ara; t["iskonto_tutari"] = t.Ondalik("iskonto_tutari"); t["genel_toplam"] = genel;
         t["kdv_toplam"] = h.Ara > 0 ? Yuvarla(h.Kdv * genel / h.Ara, 2) : 0m;
         return t;
     }
 
-    /// <summary>Nothing left to write: TeklifOnce prices the lines in place before they are stored.</summary>
-    public static void KalemYaz(Uygulama app, string tablo, long id) { }
+    /// <summary>After the save: prices the record's stored lines (unit, base quantity, price, discount, VAT, amount) and writes them.</summary>
+    public static void KalemYaz(Uygulama app, string tablo, long id)
+    {
+        var kalemler = app.Kalemler(tablo, id);
+        BelgeKalemleri(app, tablo, app.Bul(tablo, id)!, kalemler, true);
+        foreach (var k in kalemler)
+            app.Db.Sorgu("UPDATE `" + app.Varlik(tablo).Kalem + "` SET `birim` = ?, `ana_birim_miktar` = ?, `birim_fiyat` = ?, `iskonto_yuzde` = ?, `kdv_orani` = ?, `tutar` = ? WHERE `id` = ?",
+                k["birim"], k["ana_birim_miktar"], k["birim_fiyat"], k["iskonto_yuzde"], k["kdv_orani"], k["tutar"], k.Id);
+    }
 
     /// <summary>Turns the quote into a sale at the quote's prices; the quote becomes "satisa_donustu".</summary>
     public static long TekliftenSatis(Uygulama app, long teklifId, Kayit ust, IDictionary<long, string?>? idis = null)

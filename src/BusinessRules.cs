@@ -258,7 +258,9 @@ public static partial class BusinessRules
                     + app.Db.DegerTam("SELECT COUNT(*) FROM `urun_birim` WHERE `barkod` = ? AND `urun_id` <> ?", bk, id) > 0)
                     throw new Hata("\"" + bk + "\" barkodu başka bir stok kartında kullanılıyor.");
         }
-        if (!u.Bos("alis_liste_fiyati"))
+        // The net is recomputed only for a new card or when the list price, a discount or the currency changes.
+        if (!u.Bos("alis_liste_fiyati") && (eski == null || u.Metin("alis_doviz") != eski.Metin("alis_doviz")
+            || new[] { "alis_liste_fiyati", "alis_iskonto1", "alis_iskonto2" }.Any(a => u.Ondalik(a) != eski.Ondalik(a))))
         {
             string doviz = u.MetinVeyaNull("alis_doviz") ?? "TRY";
             decimal kur = doviz == "USD" ? app.SektorAyarOndalik("usd_kur", 44.1m) : doviz == "EUR" ? app.SektorAyarOndalik("eur_kur", 51.4m) : 1m;

@@ -27,12 +27,12 @@ public static class FiyatAktarSayfasi
     public sealed record AktarimFormu(long? TedarikciId, string Liste, string Metin, string KartListesi, bool Baslik,
         Dictionary<string, int> Kolon, BusinessRules.AktarimAyar Ayar);
 
-    /// <summary>The supplier's cards as a list in the page's own format (sample and template).</summary>
+    /// <summary>The supplier's cards as a list in the page's own format (sample and template): the list price per supplier pack, as the import reads it.</summary>
     public static string KartListesi(Uygulama app, long tedarikciId) =>
         "Kod;Barkod;Ürün adı;Fiyat;İsk\n" + string.Join("\n",
             app.Listele("urun", new Kosul { ["tedarikci_id"] = tedarikciId, ["aktif"] = 1 }, "ad ASC").Select(u =>
                 string.Join(";", new[] { u.Metin("tedarikci_kodu"), u.Metin("barkod"), u.Metin("ad"),
-                    u.Ondalik("alis_liste_fiyati").SayiKisa(4), u.Ondalik("alis_iskonto1").SayiKisa(2) }
+                    (u.Ondalik("alis_liste_fiyati") * (u.Ondalik("tedarikci_carpan") is > 0 and var tc ? tc : 1)).SayiKisa(4).Replace(".", ""), u.Ondalik("alis_iskonto1").SayiKisa(2) }
                     .Select(h => h.Contains(';') || h.Contains('"') ? "\"" + h.Replace("\"", "\"\"") + "\"" : h))));
 
     static int KolonTahmini(string[]? baslik, string ad)

@@ -90,6 +90,8 @@ public class CariTestleri
         Assert.StartsWith("CS-", cek.Metin("portfoy_no"));
         app.Kaydet("tahsilat", new Kayit { ["tutar"] = 1600 }, tc);
         Assert.Equal(1600m, app.Bul("cek_senet", cek.Id)!.Ondalik("tutar"));
+        app.Kaydet("tahsilat", new Kayit { ["yon"] = "odeme" }, tc); // corrected to a payment: a cheque we gave
+        Assert.Equal(("verilen", "verildi"), (app.Bul("cek_senet", cek.Id)!.Metin("yon"), app.Bul("cek_senet", cek.Id)!.Metin("durum")));
         app.Sil("tahsilat", tc);
         Assert.Null(app.Bul("cek_senet", cek.Id));
         Assert.Equal(-300m, B(app, "cari", c));
@@ -122,6 +124,7 @@ public class CariTestleri
         Assert.Equal((700m, -1700m), (B(app, "cari", t), B(app, "cari", c)));
         Assert.Throws<Hata>(() => app.Sil("cek_senet", b));
         foreach (var id in new[] { ta, tb, tcc }) Assert.Throws<Hata>(() => app.Sil("tahsilat", id));
+        Assert.Throws<Hata>(() => app.Kaydet("tahsilat", new Kayit { ["tutar"] = 1100 }, ta)); // its cheque is in the bank
 
         // A cheque we give a supplier: verildi, then paid from the bank.
         long v = CekId(app, Tahsilat(app, t, "cek", 500, null, "odeme"));

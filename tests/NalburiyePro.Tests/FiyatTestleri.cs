@@ -81,6 +81,16 @@ public class FiyatTestleri
         Assert.Equal(2m, app.Bul("urun", sunta)!.Ondalik("perakende_fiyat"));
         Assert.Equal(3, BusinessRules.GeriAl(app, no));
         Assert.Equal((20m, 10m), (app.Bul("urun", kelebek)!.Ondalik("perakende_fiyat"), app.Bul("urun", kelebek)!.Ondalik("net_alis_maliyeti")));
+
+        // The page's own card list (packs of 10, a price over 1.000) reads back unchanged.
+        app.Kaydet("urun", new Kayit { ["tedarikci_carpan"] = 10, ["alis_doviz"] = "TRY" }, zincir);
+        var kart = BusinessRules.CsvCoz(FiyatAktarSayfasi.KartListesi(app, t)).Skip(1).Select(x => (IReadOnlyList<string>)x).ToList();
+        Assert.All(BusinessRules.AktarimHazirla(app, t, kart, kolon, ayar), x => Assert.Equal((x.EskiListe, x.EskiSatis), (x.YeniListe, x.YeniSatis)));
+        // Undoing an import in USD puts the card back in TL, unlinked from the rate.
+        var usd = ayar with { Doviz = "USD", Kur = 40 };
+        BusinessRules.GeriAl(app, BusinessRules.AktarimUygula(app, t, BusinessRules.AktarimHazirla(app, t, kart, kolon, usd).Where(x => x.Urun!.Id == zincir), usd));
+        var z = app.Bul("urun", zincir)!;
+        Assert.Equal(("TRY", 0L, 100m), (z.Metin("alis_doviz"), z.Tam("fiyat_kura_bagli"), z.Ondalik("alis_liste_fiyati")));
     }
 
     [Fact]

@@ -98,6 +98,10 @@ public class SatisTestleri
         s = app.Bul("satis", sid)!;
         Assert.Equal(("kesildi", 9960m), (s.Metin("e_belge_durumu"), s.Ondalik("genel_toplam")));
         Assert.Single(app.Kalemler("satis", sid));
+        // The record form sends the unchanged lines back: they keep their cost when the average cost has moved.
+        app.Kaydet("stok_hareket", new Kayit { ["urun_id"] = u, ["tur"] = "acilis", ["miktar"] = 500, ["birim_maliyet"] = 70 });
+        app.Kaydet("satis", new Kayit { ["notlar"] = "Not" }, sid, app.Kalemler("satis", sid));
+        Assert.Equal(4150m, D(app, "satis", sid, "maliyet_toplam")); // 83 × 50
     }
 
     [Fact]
@@ -129,6 +133,9 @@ public class SatisTestleri
         Assert.Equal((9360m, 9300m, 1550m, app.Kimlik.Id), (t.Ondalik("ara_toplam"), t.Ondalik("genel_toplam"), t.Ondalik("kdv_toplam"), t.Tam("hazirlayan")));
         var tk = app.Kalemler("teklif", tid);
         Assert.Equal((9000m, "torba", 360m), (tk[0].Ondalik("tutar"), tk[1].Metin("birim"), tk[1].Ondalik("tutar")));
+        app.Db.Sorgu("UPDATE `teklif_kalem` SET `birim_fiyat` = NULL, `tutar` = NULL WHERE `id` = ?", tk[1].Id);
+        app.Kaydet("teklif", new Kayit { ["notlar"] = "Fiyatlar yeniden" }, tid); // the after-save hook prices the stored lines
+        Assert.Equal(360m, app.Kalemler("teklif", tid)[1].Ondalik("tutar"));
 
         long sid = BusinessRules.TekliftenSatis(app, tid, new Kayit { ["tur"] = "toptan_fatura", ["odeme_tipi"] = "veresiye", ["teslim_sekli"] = "hemen" },
             new Dictionary<long, string?> { [tk[0].Id] = " KRD-1 " });

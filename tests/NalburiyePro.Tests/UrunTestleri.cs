@@ -37,6 +37,7 @@ public class UrunTestleri
         Assert.Equal(1, u.Tam("etiket_bekliyor"));
         Assert.Equal(TextFormat.Bugun(), BusinessRules.Gun(u.Metin("son_fiyat_degisim")));
         Assert.Equal("elle", app.Listele("fiyat_degisim", new Kosul { ["urun_id"] = id }).Single().Metin("kaynak"));
+        app.AyarYaz("sektor_usd_kur", "50"); // a save that changes no price does not re-cost the card
         app.Kaydet("urun", new Kayit { ["etiket_bekliyor"] = 0 }, id, null, new KaydetSecenek { Denetim = false });
         Assert.Equal(0, app.Bul("urun", id)!.Tam("etiket_bekliyor"));
         Assert.Equal(1, app.Say("fiyat_degisim"));
