@@ -120,10 +120,10 @@ public static object Ciz(Uygulama app, SayfaBaglami b)
                     if (satırlar.Count == 0) { ShowError(app, b, "Sevk edilecek en az bir kalemde miktar girin."); return; }
                     var sa = BusinessRules.Metin(saat.Deger);
                     // The date and time are stored as "yyyy-MM-dd HH:mm:ss". A time like "9:30" is
-                    // padded to "09:30:00". Anything that doesn't match H:mm or HH:mm falls back
-                    // to the current clock time, without warning.
+                    // padded to "09:30:00". Anything that isn't a valid H:mm or HH:mm time falls
+                    // back to the current clock time, without warning.
                     string tarihsaat = (tarih.Deger ?? Saat.Bugun).ToString("yyyy-MM-dd", Inv) + " " +
-                        (Regex.IsMatch(sa, @"^[0-9]{1,2}:[0-9]{2}$") ? sa.PadLeft(5, '0') + ":00" : Saat.Simdi.ToString("HH:mm:ss", Inv));
+                        (Regex.IsMatch(sa, @"^([01]?[0-9]|2[0-3]):[0-5][0-9]$") ? sa.PadLeft(5, '0') + ":00" : Saat.Simdi.ToString("HH:mm:ss", Inv));
                     try
                     {
                         long id = app.Kaydet("sevkiyat", new Kayit
