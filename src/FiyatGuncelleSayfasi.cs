@@ -26,8 +26,8 @@ public static class FiyatGuncelleSayfasi
     {
         // A zero or unreadable rate entry falls back to the stored sector setting, so a blank
         // field never computes with a zero rate.
-        decimal ustate = BusinessRules.Sayi(b.Al("usd"));
-        decimal eurate = BusinessRules.Sayi(b.Al("eur"));
+        decimal usdKur = BusinessRules.Sayi(b.Al("usd"));
+        decimal eurKur = BusinessRules.Sayi(b.Al("eur"));
         return new BusinessRules.TopluFiltre
         {
             TedarikciId = Cevir.SayisalMi(b.Al("tedarikci_id")) && Cevir.Tam(b.Al("tedarikci_id")) > 0
@@ -38,8 +38,8 @@ public static class FiyatGuncelleSayfasi
             Yontem = BusinessRules.Metin(b.Al("yontem")) is "yuzde" or "kur" or "marj" ? BusinessRules.Metin(b.Al("yontem")) : "yuzde",
             Hedef = BusinessRules.Metin(b.Al("hedef")) is "satis" or "alis" or "ikisi" ? BusinessRules.Metin(b.Al("hedef")) : "satis",
             Oran = BusinessRules.Sayi(b.Al("oran")),
-            Usd = ustate != 0 ? ustate : app.SektorAyarOndalik("usd_kur", 44.1m),
-            Eur = eurate != 0 ? eurate : app.SektorAyarOndalik("eur_kur", 51.4m),
+            Usd = usdKur != 0 ? usdKur : app.SektorAyarOndalik("usd_kur", 44.1m),
+            Eur = eurKur != 0 ? eurKur : app.SektorAyarOndalik("eur_kur", 51.4m),
             Adim = BusinessRules.AdimCoz(b.Al("adim")),
         };
     }
@@ -113,7 +113,7 @@ public static class FiyatGuncelleSayfasi
             // what gets applied matches the current inputs even if the preview shown is stale or
             // was never run.
             Islem("onizle");
-            BusinessRules.TopluFiltre yf = FiyatGuncelleSayfasi.FiltreOku(app, b);
+            BusinessRules.TopluFiltre yf = FiltreOku(app, b);
             List<BusinessRules.TopluSatir> liste = BusinessRules.TopluHesapla(app, yf);
             // With nothing to change, the error is written into the parameters and shown above the
             // form after the refresh, and no transaction is opened.

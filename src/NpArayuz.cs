@@ -38,7 +38,7 @@ public static class NpArayuz
         // Each tuple becomes one stat tile in a two-column grid: title, icon key, displayed value,
         // colour key and an optional sub-line. Colour keys are plain strings handed to
         // UiBuilder.Istatistik.
-        var panolar = new List<(string Baslik, string Ikon, string Deger, string Tar, string? Alt)>
+        var panolar = new List<(string Baslik, string Ikon, string Deger, string Renk, string? Alt)>
         {
             ("Mevcut stok", "kutu", TextFormat.SayiKisa(u.Ondalik("mevcut_stok"), 3) + " " + BusinessRules.BirimAdi(u.Metin("ana_birim")),
                 u.Ondalik("min_stok") > 0 && u.Ondalik("mevcut_stok") <= u.Ondalik("min_stok") ? "kirmizi" : "mavi",
@@ -69,7 +69,7 @@ public static class NpArayuz
                 brutPct is < dusukKar ? "kirmizi" : "gri",
                 "Net alış " + TextFormat.ParaBicim(u["net_alis_maliyeti"], "₺") + (brutPct.HasValue ? " · perakende brüt kâr %" + TextFormat.SayiKisa(brutPct.Value, 1) : "")));
         }
-        var tab = UiBuilder.Dikey(10, UiBuilder.Izgara(panolar.Select(p => UiBuilder.Istatistik(p.Baslik, p.Deger, p.Ikon, p.Tar, p.Alt)), 2, 10, 0));
+        var tab = UiBuilder.Dikey(10, UiBuilder.Izgara(panolar.Select(p => UiBuilder.Istatistik(p.Baslik, p.Deger, p.Ikon, p.Renk, p.Alt)), 2, 10, 0));
         // A non-null value from TopDurumu marks a cut-to-length product and adds an info warning.
         // The text of that value is shown as-is.
         var kesim = BusinessRules.TopDurumu(u);
@@ -275,14 +275,13 @@ public static class NpArayuz
             hesaplar.Select(k => (IEnumerable<object?>)new object?[] { k.Metin("ad"), tur.TryGetValue(k.Metin("tur"), out var t) ? t : k.Metin("tur"), UiBuilder.Kalin(TextFormat.ParaBicim(k["bakiye"], "₺")) }).ToList(),
             null, i => Gezgin.Ac("kasa_banka", hesaplar[i].Id),
             "Kasa / banka hesabı tanımlı değil.", true, null, false);
-        // Despite its name, this variable holds the date seven days from today, as an invariant
-        // yyyy-MM-dd string. Instruments that are overdue or due within the week are all included
-        // because of the <= filter.
-        var bugun = Saat.Bugun.AddDays(7).ToString("yyyy-MM-dd", Inv);
+        // The date seven days from today, as an invariant yyyy-MM-dd string. Instruments that are
+        // overdue or due within the week are all included because of the <= filter.
+        var haftaSonu = Saat.Bugun.AddDays(7).ToString("yyyy-MM-dd", Inv);
         // Received cheques are counted while they are in the portfolio or sent for collection.
         // Issued ones are counted only while in the issued state.
-        var alinan = app.Topla("cek_senet", "tutar", new Kosul { ["yon"] = "alinan", ["durum"] = new[] { "portfoyde", "tahsile_verildi" }, ["vade_tarihi <="] = bugun });
-        var verilen = app.Topla("cek_senet", "tutar", new Kosul { ["yon"] = "verilen", ["durum"] = "verildi", ["vade_tarihi <="] = bugun });
+        var alinan = app.Topla("cek_senet", "tutar", new Kosul { ["yon"] = "alinan", ["durum"] = new[] { "portfoyde", "tahsile_verildi" }, ["vade_tarihi <="] = haftaSonu });
+        var verilen = app.Topla("cek_senet", "tutar", new Kosul { ["yon"] = "verilen", ["durum"] = "verildi", ["vade_tarihi <="] = haftaSonu });
         var ozet = new WrapPanel { Margin = new Thickness(14, 8, 14, 10) };
         var yazi = UiBuilder.ZenginYazi("7 gün içinde vadesi gelen çek-senet: tahsil edilecek ", (TextFormat.ParaBicim(alinan, "₺"), true), " · ödenecek ", (TextFormat.ParaBicim(verilen, "₺"), true), " · ");
         yazi.FontSize = 12.5; yazi.VerticalAlignment = VerticalAlignment.Center;

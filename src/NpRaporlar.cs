@@ -125,15 +125,15 @@ public static class NpRaporlar
         // Amounts at half a kuruş or less show as a dash, so rounding leftovers do not appear as
         // 0,00.
         object P(decimal x) => x > 0.005m ? TextFormat.ParaBicim(x, "₺") : NpArayuz.Tire();
-        const int acm = 100, acn = 90;
+        const int kirmiziEsik = 100, turuncuEsik = 90;
         var satirlar = new List<object[]>();
-        decimal a0 = 0, g0 = 0, d1 = 0, d31 = 0, d61 = 0, d90 = 0;
+        decimal bakiye = 0, gelmemis = 0, d1 = 0, d31 = 0, d61 = 0, d90 = 0;
         // Only accounts owing at least 0,01 are listed, largest balance first, up to 2000 rows.
         // Column totals are summed from the ageing results, not from the balance column.
         foreach (var c in app.Listele("cari", new Kosul { ["bakiye >="] = 0.01m }, "bakiye DESC", 2000))
         {
             var y = BusinessRules.Yaslandir(app, c.Id);
-            a0 += y.Bakiye; g0 += y.Gelmemis; d1 += y.D1_30; d31 += y.D31_60; d61 += y.D61_90; d90 += y.D90;
+            bakiye += y.Bakiye; gelmemis += y.Gelmemis; d1 += y.D1_30; d31 += y.D31_60; d61 += y.D61_90; d90 += y.D90;
             // Risk is the balance as a percentage of the risk limit. It is only computed when a
             // positive limit exists, which avoids division by zero. At 100% or more the badge is
             // red, and at 90% or more it is orange.
@@ -145,7 +145,7 @@ public static class NpRaporlar
                 Baglanti(c.Metin("unvan"), () => Gezgin.Ac("cari", cid)),
                 UiBuilder.SecimRozeti(app, "cari", "tur", c["tur"]),
                 NpArayuz.Kalin(TextFormat.ParaBicim(c["bakiye"], "₺")),
-                risk is { } r ? UiBuilder.Rozet("%" + TextFormat.SayiKisa(r, 0), r >= acm ? "kirmizi" : r >= acn ? "turuncu" : "yesil", true) : "—",
+                risk is { } r ? UiBuilder.Rozet("%" + TextFormat.SayiKisa(r, 0), r >= kirmiziEsik ? "kirmizi" : r >= turuncuEsik ? "turuncu" : "yesil", true) : "—",
                 P(y.Gelmemis), P(y.D1_30), P(y.D31_60), P(y.D61_90), P(y.D90),
                 y.EnEski > 0 ? y.EnEski + " gün" : "—",
                 link != null ? UiBuilder.SimgeButon("whatsapp", "WhatsApp ile vade hatırlatması gönder", () => Ileti.Baglanti(link)) : null
@@ -155,7 +155,7 @@ public static class NpRaporlar
         var tablo = UiBuilder.Tablo(
             [new("Cari", false, "2*", 190), new("Tür"), new("Bakiye", true), new("Risk"), new("Vadesi gelmemiş", true), new("1–30 gün", true), new("31–60", true), new("61–90", true), new("90+", true), new("En eski"), new("")],
             satirlar,
-            ["Toplam", null, TextFormat.ParaBicim(a0, "₺"), null, TextFormat.ParaBicim(g0, "₺"), TextFormat.ParaBicim(d1, "₺"), TextFormat.ParaBicim(d31, "₺"), TextFormat.ParaBicim(d61, "₺"), TextFormat.ParaBicim(d90, "₺"), null, null]
+            ["Toplam", null, TextFormat.ParaBicim(bakiye, "₺"), null, TextFormat.ParaBicim(gelmemis, "₺"), TextFormat.ParaBicim(d1, "₺"), TextFormat.ParaBicim(d31, "₺"), TextFormat.ParaBicim(d61, "₺"), TextFormat.ParaBicim(d90, "₺"), null, null]
         );
         return UiBuilder.Dikey(16,
             Kart(tablo),
@@ -166,7 +166,7 @@ public static class NpRaporlar
     public static object CekVade(Uygulama app, SayfaBaglami b)
     {
         string bugun = TextFormat.Bugun();
-        var dilimler = new[] { ("gecikmis", "Vadesi geçmiş"), ("h1", "0–7 gün"), ("h2", "8–14 gün"), ("ay", "15–30 gün"), ("c3", "31–90 gün"), ("uzun", "90 gün +") };
+        var dilimler = new[] { ("gecikmis", "Vadesi geçmiş"), ("h1", "0–7 gün"), ("h2", "8–14 gün"), ("ay", "15–30 gün"), ("ay3", "31–90 gün"), ("uzun", "90 gün +") };
         var yigin = Dikey(16);
         // Received cheques count while in portfolio or sent for collection. Issued ones count only
         // while in the "given" state.
@@ -181,7 +181,7 @@ public static class NpRaporlar
                 // A negative day count means the due date has passed. Buckets are inclusive at
                 // their upper bound: 7 falls in 0–7 and 8 falls in 8–14.
                 int gun = BusinessRules.GunFarki(bugun, c.Metin("vade_tarihi"));
-                string dilim = gun < 0 ? "gecikmis" : gun <= 7 ? "h1" : gun <= 14 ? "h2" : gun <= 30 ? "ay" : gun <= 90 ? "c3" : "uzun";
+                string dilim = gun < 0 ? "gecikmis" : gun <= 7 ? "h1" : gun <= 14 ? "h2" : gun <= 30 ? "ay" : gun <= 90 ? "ay3" : "uzun";
                 top[dilim] += c.Ondalik("tutar"); adet[dilim]++;
             }
             var ozet = UiBuilder.Tablo(
@@ -253,10 +253,10 @@ public static class NpRaporlar
         var getirDugme = UiBuilder.Buton("Listele", "ikincil", "filtre", () => { b.Parametreler["bas"] = Tarih(basG.Deger ?? DateTime.ParseExact(bas, "yyyy-MM-dd", Inv)); b.Parametreler["bit"] = Tarih(bitG.Deger ?? DateTime.ParseExact(bit, "yyyy-MM-dd", Inv)); b.Yenile(); });
         var filtreSatiri = new System.Windows.Controls.WrapPanel();
         var filtreElemanlari = new System.Windows.UIElement[] { UiBuilder.Yazi("İDİS dönemi", false, 13, true, false), basG, bitG, getirDugme };
-        foreach (var il in filtreElemanlari)
+        foreach (var eleman in filtreElemanlari)
         {
-            if (il is System.Windows.FrameworkElement fw) fw.Margin = new System.Windows.Thickness(0, 4, 10, 4);
-            filtreSatiri.Children.Add(il);
+            if (eleman is System.Windows.FrameworkElement fw) fw.Margin = new System.Windows.Thickness(0, 4, 10, 4);
+            filtreSatiri.Children.Add(eleman);
         }
         ((System.Windows.FrameworkElement)filtreSatiri.Children[0]).VerticalAlignment = System.Windows.VerticalAlignment.Center;
         yigin.Children.Add(Kart(filtreSatiri));

@@ -73,16 +73,16 @@ public static class NpTestler
                     new Kayit { ["kategori"] = "boya", ["oran"] = 10 },
                     new Kayit { ["marka"] = "TestMarka", ["oran"] = 20 } });
             var grup = app.Bul("fiyat_grubu", gid)!;
-            decimal ez(string kategori, string marka)
+            decimal fiyat(string kategori, string marka)
                 => BusinessRules.GrupFiyati(app, new Kayit { ["kategori"] = kategori, ["marka"] = marka, ["perakende_fiyat"] = 100, ["kdv_orani"] = 20, ["ortalama_maliyet"] = 80, ["net_alis_maliyeti"] = 80 }, grup);
             // Brand matching is expected to ignore case: "testmarka" must still hit the
             // "TestMarka" rule. Brand (20%) wins over category (10%) even when both match, so 100
             // × 0.8 = 80.
-            app.Dogrula(Math.Abs(ez("boya", "testmarka") - 80) < 0.001m, "Marka kuralı (%20) uygulanmalı.");
-            app.Dogrula(Math.Abs(ez("boya", "Başka") - 90) < 0.001m, "Kategori kuralı (%10) uygulanmalı.");
+            app.Dogrula(Math.Abs(fiyat("boya", "testmarka") - 80) < 0.001m, "Marka kuralı (%20) uygulanmalı.");
+            app.Dogrula(Math.Abs(fiyat("boya", "Başka") - 90) < 0.001m, "Kategori kuralı (%10) uygulanmalı.");
             // No brand and no matching category fall back to the group's base rate of 5%, so 100 ×
             // 0.95 = 95.
-            app.Dogrula(Math.Abs(ez("hirdavat", string.Empty) - 95) < 0.001m, "Genel oran (%5) uygulanmalı.");
+            app.Dogrula(Math.Abs(fiyat("hirdavat", string.Empty) - 95) < 0.001m, "Genel oran (%5) uygulanmalı.");
             // Müteahhit grubu: maliyet üstü %50 → 80 × 1,5 × 1,2 = 144, ama perakende 100'ü geçmesin
             var grup2 = app.Bul("fiyat_grubu", app.Kaydet("fiyat_grubu", new Kayit { ["ad"] = "Test müteahhit grubu", ["hesap_yontemi"] = "maliyet_ustu", ["oran"] = 50, ["yuvarlama_adimi"] = 0.5m }))!;
             // Cost-plus uses the VAT-included cost: 80 × 1.5 × 1.2 = 144. That is above retail, so
@@ -212,10 +212,10 @@ public static class NpTestler
             // A size over 1000 bytes is only a rough check that a non-empty PDF was produced.
             app.Dogrula(pdf.Length > 1000, "Raf etiketi PDF'i oluşmalı.");
             // İçerik miktarlı bir üründe birim fiyat yazılmalı (örnek veride torba, kutu, rulo var)
-            var iceriklsi = app.Listele("urun", new Kosul { ["etiket_icerik >"] = 0 }, "ad ASC", limit: 1).FirstOrDefault();
+            var icerikli = app.Listele("urun", new Kosul { ["etiket_icerik >"] = 0 }, "ad ASC", limit: 1).FirstOrDefault();
             // Passes when no product has content quantity. Otherwise the unit price text must
             // contain " / ".
-            app.Dogrula(iceriklsi is null || (BusinessRules.EtiketBirimFiyat(iceriklsi) ?? string.Empty).Contains(" / ", StringComparison.Ordinal), "İçerik miktarlı üründe birim fiyat (₺ / lt) yazılmalı.");
+            app.Dogrula(icerikli is null || (BusinessRules.EtiketBirimFiyat(icerikli) ?? string.Empty).Contains(" / ", StringComparison.Ordinal), "İçerik miktarlı üründe birim fiyat (₺ / lt) yazılmalı.");
         });
 
         // ---- Satıştan otomatik tahsilat kasaya yazılır ve elle değiştirilemez ----

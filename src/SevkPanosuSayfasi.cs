@@ -107,7 +107,7 @@ public static object Ciz(Uygulama app, SayfaBaglami b)
                 var form = UiBuilder.Form((tarih, AlanGenisligi.yarim), (saat, AlanGenisligi.yarim), (durum, AlanGenisligi.yarim),
                     (plaka, AlanGenisligi.yarim), (sofor, AlanGenisligi.yarim), (soforTel, AlanGenisligi.yarim),
                     (teslimAlan, AlanGenisligi.yarim), (not, AlanGenisligi.yarim));
-                var kaydetGitti = UiBuilder.Buton("Sevkiyat oluştur", "ana", "kamyon", () =>
+                var olusturDugme = UiBuilder.Buton("Sevkiyat oluştur", "ana", "kamyon", () =>
                 {
                     if (!app.Kimlik.Izin("sevkiyat", "yaz")) return;
                     // Zero or empty boxes are skipped, so a delivery holds only the lines actually
@@ -145,10 +145,10 @@ public static object Ciz(Uygulama app, SayfaBaglami b)
                     catch (DogrulamaHatasi d) { ShowError(app, b, string.Join(" ", d.Hatalar.Values)); }
                     catch (Hata h) { ShowError(app, b, h.Message); }
                 });
-                kaydetGitti.HorizontalAlignment = HorizontalAlignment.Left;
+                olusturDugme.HorizontalAlignment = HorizontalAlignment.Left;
                 // The TrimStart call removes the leading " › " left by CariSantiye when the sale
                 // has no customer.
-                gövde.Children.Add(UiBuilder.Kart(UiBuilder.Dikey(0, tablo, Kenar(UiBuilder.Dikey(12, form, kaydetGitti))),
+                gövde.Children.Add(UiBuilder.Kart(UiBuilder.Dikey(0, tablo, Kenar(UiBuilder.Dikey(12, form, olusturDugme))),
                     $"{s.Metin("belge_no")} · {CariSantiye(app, s).TrimStart('›', ' ')}"));
             }
             else
