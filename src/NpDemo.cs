@@ -12,7 +12,7 @@ public static class NpDemo {
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     /// <summary>Demir kalemlerine yazilacak IDIS etiket numarasi.</summary>
-    internal static string CreateDocumentNo() => "KRD-" + Saat.Simdi.ToString("yy", Inv)
+    internal static string CreateIdisLabelNo() => "KRD-" + Saat.Simdi.ToString("yy", Inv)
         + "-" + Demo.Sayi(100000, 999999).ToString(Inv);
 
     /// <summary>Toplu faturalara ortak baslik: toptan, acik hesap, sevkli.</summary>
@@ -98,7 +98,7 @@ public static class NpDemo {
 
         // -- Cari hesaplar --
         var customerIds = new Dictionary<string, long>();
-        (string Fn, string Unvan, string Tur, string? Meslek, long? Grup, decimal Risk, int Vade, (long? Pls, int Wa) pl)[] cariler = {
+        (string Anahtar, string Unvan, string Tur, string? Meslek, long? Grup, decimal Risk, int Vade, (long? Pls, int Wa) pl)[] cariler = {
             ("hasan", "Hasan Çelik (Boya ustası)", "usta", "boyaci", grUsta, 40000m, 30, (plasiyerId, 1)),
             ("mehmet", "Mehmet Arslan Tesisat", "usta", "tesisatci", grUsta, 30000m, 30, (null, 1)),
             ("ali", "Ali Yıldırım Elektrik", "usta", "elektrikci", grUsta, 25000m, 30, (null, 0)),
@@ -109,17 +109,17 @@ public static class NpDemo {
             ("ayse", "Ayşe Yılmaz", "perakende", null, null, 5000m, 15, (null, 1)),
             ("burak", "Burak Aydın", "perakende", null, null, 0m, 0, (null, 0))
         };
-        foreach (var (fn, unvan, tur, meslek, grup, risk, vade, pl) in cariler) {
+        foreach (var (anahtar, unvan, tur, meslek, grup, risk, vade, pl) in cariler) {
             // Contractors and corporate customers get a tax number, a tax office and an e-mail.
             // Everyone else gets a personal ID number and nulls.
             bool kurumlu = tur is "muteahhit" or "kurumsal";
-            customerIds[fn] = SaveRecord("cari", new Kayit {
+            customerIds[anahtar] = SaveRecord("cari", new Kayit {
                 ["unvan"] = unvan, ["tur"] = tur, ["meslek"] = meslek, ["fiyat_grubu_id"] = grup,
                 ["risk_limiti"] = risk, ["vade_gun"] = vade, ["plasiyer_id"] = pl.Pls, ["whatsapp_onay"] = pl.Wa,
                 ["telefon"] = Demo.Telefon(), ["il_ilce"] = Demo.Sec(new[] { "Bursa / Nilüfer", "Bursa / Osmangazi", "Bursa / Yıldırım" }),
                 ["adres"] = Demo.Adres("Bursa"), ["vkn_tckn"] = kurumlu ? Demo.Vkn() : Demo.Tckn(),
                 ["vergi_dairesi"] = kurumlu ? "Nilüfer" : null,
-                ["e_fatura_mukellefi"] = fn == "kilic" ? 1 : 0, ["eposta"] = kurumlu ? Demo.Eposta(unvan) : null,
+                ["e_fatura_mukellefi"] = anahtar == "kilic" ? 1 : 0, ["eposta"] = kurumlu ? Demo.Eposta(unvan) : null,
                 ["kvkk_onay"] = 1
             });
         }
@@ -221,7 +221,7 @@ public static class NpDemo {
                 ["kar_marji"] = marj, ["perakende_fiyat"] = fiyat, ["fiyat_kura_bagli"] = doviz != "TRY" ? 1 : 0,
                 ["min_stok"] = min, ["max_stok"] = max, ["tedarik_gun"] = tedarikGun,
                 ["top_boyu"] = topBoyu.TryGetValue(anahtar, out decimal tb) ? tb : null,
-                ["etiket_icerik"] = etiketIcerik.TryGetValue(anahtar, out var ic) ? (decimal?)ic.Icerik : null,
+                ["etiket_icerik"] = etiketIcerik.TryGetValue(anahtar, out var ic) ? ic.Icerik : null,
                 ["etiket_icerik_birimi"] = etiketIcerik.TryGetValue(anahtar, out var ic2) ? ic2.Birim : null,
                 ["kesimli_satis"] = topBoyu.ContainsKey(anahtar) ? 1 : 0,
                 ["idis_kapsaminda"] = anahtar.StartsWith("demir", StringComparison.Ordinal) ? 1 : 0,
@@ -351,7 +351,7 @@ public static class NpDemo {
                 // Today's slips get fixed hours 09:20, 10:20 and 11:20 for indexes 11 to 13.
                 // Earlier slips get a random time between 08:00 and 18:59.
                 string saat = Gun(dayOffset, index >= 11 ? (9 + index - 11).ToString("00", Inv) + ":20:00" : RastgeleSaat());
-                var kalemler = saleLines.Select(ac => CreateSaleLine(ac.Item1, ac.Item2, ac.Item3)).ToList();
+                var kalemler = saleLines.Select(satir => CreateSaleLine(satir.Item1, satir.Item2, satir.Item3)).ToList();
                 // Every third slip, starting at index 1, is paid by card. The rest are paid in
                 // cash.
                 SaveSale(saat, new Kayit { ["tur"] = "perakende_fis", ["odeme_tipi"] = index % 3 == 1 ? "kart" : "nakit" }, kalemler);
@@ -406,7 +406,7 @@ public static class NpDemo {
         ScheduleEvent(-50, () => {
             // The rebar line carries an IDIS label number made fresh when the event runs, so each
             // run draws from the seeded random sequence in order.
-            var kalemler = new List<Kayit> { CreateSaleLine("cimento", 200), CreateSaleLine("demir12", 3, "ton", CreateDocumentNo()) };
+            var kalemler = new List<Kayit> { CreateSaleLine("cimento", 200), CreateSaleLine("demir12", 3, "ton", CreateIdisLabelNo()) };
             refler["S1"] = SaveSale(Gun(-50, "08:15:00"), WithSaleDefaults(new Kayit {
                 ["cari_id"] = customerIds["kilic"], ["santiye_id"] = siteIds["gorukle"] }), kalemler);
         });
@@ -417,8 +417,8 @@ public static class NpDemo {
             ["cari_id"] = customerIds["ozkan"], ["santiye_id"] = siteIds["besevler"]
         }), new List<Kayit> { CreateSaleLine("cimento", 3, "palet") }));
         ScheduleEvent(-4, () => {
-            var demir8 = CreateSaleLine("demir8", 1.5m, "ton", CreateDocumentNo());
-            var demir12 = CreateSaleLine("demir12", 2, "ton", CreateDocumentNo());
+            var demir8 = CreateSaleLine("demir8", 1.5m, "ton", CreateIdisLabelNo());
+            var demir12 = CreateSaleLine("demir12", 2, "ton", CreateIdisLabelNo());
             refler["S4"] = SaveSale(Gun(-4, "08:50:00"), WithSaleDefaults(new Kayit {
                 ["cari_id"] = customerIds["kilic"], ["santiye_id"] = siteIds["gorukle"] }), new List<Kayit> { demir8, demir12 });
         });
@@ -590,15 +590,15 @@ public static class NpDemo {
         if (degisen.Count > 0) BusinessRules.TopluUygula(app, degisen, "toplu", "+%6 satış (boya zammı)");
 
         // -- Tedarikci katalogundan toplu aktarim --
-        var katArac = BusinessRules.CsvCoz("Kod;Barkod;Ürün adı;Fiyat;İsk\n"
+        var katCsv = BusinessRules.CsvCoz("Kod;Barkod;Ürün adı;Fiyat;İsk\n"
             + "FSC-0660;;PLASTİK DÜBEL 6X60;0,45;\nNRM-440;;SUNTA VİDA 4X40 SARI;0,58;\n"
             + "NRM-0808;;SOMUN M8 GALVANİZ;1,18;\nBYB-NTR;;NİTRİL İŞ ELDİVENİ;36,50;\n"
             + "IZL-ST60;;SU TERAZİSİ 60 CM;224,00;\nYENI-001;;KABLO KANALI 40X40;95,00;");
         // This drops the first parsed row, which is the header line of the catalogue text.
-        katArac.RemoveAt(0);
+        katCsv.RemoveAt(0);
         var katAyar = new BusinessRules.AktarimAyar(false, "TRY", 1m, 0m, "ayni_oranda_artir", 0.25m);
         var katSatirlari = BusinessRules.AktarimHazirla(app, supplierIds["hirdavat"],
-            katArac.Select(r => (System.Collections.Generic.IReadOnlyList<string>)r).ToList(),
+            katCsv,
             new Dictionary<string, int> { ["kod"] = 1, ["barkod"] = 2, ["ad"] = 3, ["fiyat"] = 4, ["iskonto"] = 5 }, katAyar);
         // Only the prepared rows marked Onay are applied.
         BusinessRules.AktarimUygula(app, supplierIds["hirdavat"], katSatirlari.Where(r => r.Onay), katAyar);
