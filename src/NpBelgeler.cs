@@ -133,7 +133,7 @@ public static class NpBelgeler
             // The VAT portion is taken back out of a VAT-inclusive line total: tutar − tutar / (1
             // + rate/100). Example: 118 at 18% gives 118 − 100 = 18. Lines with the same formatted
             // rate are summed into one bucket.
-            kdvDokum[kdv] = (onceki) + (k.Ondalik("tutar")
+            kdvDokum[kdv] = onceki + (k.Ondalik("tutar")
                 - k.Ondalik("tutar") / (1 + k.Ondalik("kdv_orani") / 100m));
             kalemRows.Add(new[]
             {

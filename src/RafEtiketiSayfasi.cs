@@ -4,9 +4,6 @@ using System.Windows;
 using CY.Arayuz;
 using CY.Belge;
 using CY.Veri;
-using TextFormat = CY.Veri.TextFormat;
-
-#nullable enable
 
 namespace NalburiyePro;
 
@@ -48,7 +45,7 @@ public static class RafEtiketiSayfasi
             // list.
             var kutu = new System.Windows.Controls.CheckBox { IsChecked = true, VerticalAlignment = VerticalAlignment.Center, ToolTip = "Seç" };
             secimler.Add((kutu, u.Id));
-            return (object?[])new object?[] { kutu, u.Metin("raf_yeri"), u.Metin("kod") + " " + u.Metin("ad"), NpArayuz.Kalin(TextFormat.ParaBicim(u["perakende_fiyat"], "₺")), BusinessRules.EtiketBirimFiyat(u) ?? "—", TextFormat.TarihBicim(u["son_fiyat_degisim"]), !u.Bos("etiket_bekliyor") ? UiBuilder.Rozet("Bekliyor", "sari", true) : null };
+            return new object?[] { kutu, u.Metin("raf_yeri"), u.Metin("kod") + " " + u.Metin("ad"), NpArayuz.Kalin(TextFormat.ParaBicim(u["perakende_fiyat"], "₺")), BusinessRules.EtiketBirimFiyat(u) ?? "—", TextFormat.TarihBicim(u["son_fiyat_degisim"]), !u.Bos("etiket_bekliyor") ? UiBuilder.Rozet("Bekliyor", "sari", true) : null };
         }).ToList();
         var tablo = UiBuilder.Tablo(new[] { new TabloSutunu("", oran: "34"), new TabloSutunu("Raf"), new TabloSutunu("Ürün", oran: "3*"), new TabloSutunu("Fiyat", true), new TabloSutunu("Birim fiyat"), new TabloSutunu("Fiyat tarihi"), new TabloSutunu("Durum") }, satirlar);
         var dus = UiBuilder.OnayKutusu("Yazdırılanları kuyruktan düş", true);
@@ -102,6 +99,4 @@ public static class RafEtiketiSayfasi
     }
 
     private static void Yazdir(Uygulama app, IReadOnlyList<Kayit> urunler) => DisaAktar.Pdf(app, EtiketBelgesi(app, urunler), "raf-etiketleri-" + TextFormat.Bugun());
-
-    private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
 }
